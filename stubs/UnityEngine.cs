@@ -141,7 +141,7 @@ public sealed class GameObject : Object
     public bool activeSelf { get; private set; } = true;
     internal bool activeInHierarchy => activeSelf && (transform.parent is null || transform.parent.gameObject.activeInHierarchy);
     public Scene scene => transform.parent is null ? new Scene(root) : transform.parent.gameObject.scene;
-    internal IEnumerable<GameObject> children => all.Where(child => child.transform.parent == transform);
+    internal IEnumerable<GameObject> children => all.Where(child => ReferenceEquals(child.transform.parent, transform));
 
     Component Add(Type type)
     {
