@@ -4,6 +4,7 @@ using System.Threading;
 using Cysharp.Threading.Tasks;
 using HotPatch;
 using UnityEngine;
+using UnityEngine.EventSystems;
 using UnityEngine.SceneManagement;
 
 public interface ILoading
@@ -220,7 +221,7 @@ public static class LaunchSceneInput
     /// scene, then the current one if it is outside the launch scene, then the launch scene's, and
     /// otherwise a new one.
     /// </summary>
-    public static UnityEngine.EventSystems.EventSystem Transfer(Scene launchScene, Scene gameScene)
+    public static EventSystem Transfer(Scene launchScene, Scene gameScene)
     {
         if (!launchScene.IsValid() || !launchScene.isLoaded || !gameScene.IsValid() || !gameScene.isLoaded || launchScene == gameScene)
             throw new ArgumentException("Input transfer requires two different loaded scenes.");
@@ -230,10 +231,10 @@ public static class LaunchSceneInput
         var selected = gameSystems.FirstOrDefault(IsUsable);
         string source = "game";
 
-        if (selected == null && IsUsable(UnityEngine.EventSystems.EventSystem.current) &&
-            UnityEngine.EventSystems.EventSystem.current.gameObject.scene != launchScene)
+        if (selected == null && IsUsable(EventSystem.current) &&
+            EventSystem.current.gameObject.scene != launchScene)
         {
-            selected = UnityEngine.EventSystems.EventSystem.current;
+            selected = EventSystem.current;
             source = "shared";
         }
         if (selected == null)
@@ -243,8 +244,8 @@ public static class LaunchSceneInput
         }
         if (selected == null)
         {
-            selected = new GameObject("EventSystem", typeof(UnityEngine.EventSystems.EventSystem),
-                typeof(UnityEngine.EventSystems.StandaloneInputModule)).GetComponent<UnityEngine.EventSystems.EventSystem>();
+            selected = new GameObject("EventSystem", typeof(EventSystem),
+                typeof(StandaloneInputModule)).GetComponent<EventSystem>();
             SceneManager.MoveGameObjectToScene(selected.gameObject, gameScene);
             source = "created";
         }
@@ -260,11 +261,11 @@ public static class LaunchSceneInput
         {
             // Modules are disabled as well, because a module left enabled could keep handling
             // input for an EventSystem that is turned off.
-            foreach (var module in system.GetComponents<UnityEngine.EventSystems.BaseInputModule>()) module.enabled = false;
+            foreach (var module in system.GetComponents<BaseInputModule>()) module.enabled = false;
             system.enabled = false;
         }
 
-        UnityEngine.EventSystems.EventSystem.current = selected;
+        EventSystem.current = selected;
         // A selection left pointing at a launch scene object would refer to something destroyed
         // once that scene unloads.
         if (selected.currentSelectedGameObject != null && selected.currentSelectedGameObject.scene == launchScene)
@@ -272,17 +273,17 @@ public static class LaunchSceneInput
         if (selected.firstSelectedGameObject != null && selected.firstSelectedGameObject.scene == launchScene)
             selected.firstSelectedGameObject = null;
 
-        HotPatchLog.Info($"scene_input_ready source={source} scene={selected.gameObject.scene.name} modules={string.Join(",", selected.GetComponents<UnityEngine.EventSystems.BaseInputModule>().Where(module => module.enabled).Select(module => module.GetType().Name))}");
+        HotPatchLog.Info($"scene_input_ready source={source} scene={selected.gameObject.scene.name} modules={string.Join(",", selected.GetComponents<BaseInputModule>().Where(module => module.enabled).Select(module => module.GetType().Name))}");
         return selected;
     }
 
-    static UnityEngine.EventSystems.EventSystem[] SystemsIn(Scene scene) =>
-        scene.GetRootGameObjects().SelectMany(root => root.GetComponentsInChildren<UnityEngine.EventSystems.EventSystem>(true)).ToArray();
+    static EventSystem[] SystemsIn(Scene scene) =>
+        scene.GetRootGameObjects().SelectMany(root => root.GetComponentsInChildren<EventSystem>(true)).ToArray();
 
     /// <summary>
     /// Counts as usable only if both the system and at least one of its input modules are active
     /// and enabled.
     /// </summary>
-    static bool IsUsable(UnityEngine.EventSystems.EventSystem system) => system != null && system.isActiveAndEnabled &&
-        system.GetComponents<UnityEngine.EventSystems.BaseInputModule>().Any(module => module.isActiveAndEnabled);
+    static bool IsUsable(EventSystem system) => system != null && system.isActiveAndEnabled &&
+        system.GetComponents<BaseInputModule>().Any(module => module.isActiveAndEnabled);
 }
