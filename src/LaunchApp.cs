@@ -122,9 +122,7 @@ public sealed class LaunchApp
 
         try
         {
-            string gameScenePath;
-            string gameSceneName;
-            gameSceneName = resources.GameSceneName;
+            string gameSceneName = resources.GameSceneName;
             // Loading additively a second time would create a duplicate game scene, so this fails
             // instead.
             if (SceneManager.GetSceneByName(gameSceneName).isLoaded)
@@ -132,7 +130,7 @@ public sealed class LaunchApp
             HotPatchLog.Info($"scene_load_start scene={gameSceneName} version={resources.LoadedVersion}");
             Report("Loading resources", 0.95f);
 
-            gameScenePath = resources.LoadedScenePath;
+            string gameScenePath = resources.LoadedScenePath;
             // Loaded by path because the scene comes from the downloaded bundle, not the build
             // list. Additive mode keeps the launch scene and its view alive.
             AsyncOperation load = SceneManager.LoadSceneAsync(gameScenePath, LoadSceneMode.Additive);
