@@ -1,6 +1,6 @@
+using System;
 using UnityEngine;
 using UnityEngine.Scripting.APIUpdating;
-using UnityEngine.SceneManagement;
 
 [MovedFrom(true, "", "AppRuntimes", "AppSettings")]
 public sealed class AppSettings : ScriptableObject
@@ -27,7 +27,7 @@ public sealed class AppSettings : ScriptableObject
     {
         AppSettings settings = Resources.Load<AppSettings>("AppSettings");
         if (settings == null || string.IsNullOrWhiteSpace(settings.GameSceneName))
-            throw new System.InvalidOperationException("Enter the game scene name in AppSettings and click Save.");
+            throw new InvalidOperationException("Enter the game scene name in AppSettings and click Save.");
         // Trimmed so stray spaces typed in the inspector still match the scene name Unity reports.
         return settings.GameSceneName.Trim();
     }
@@ -38,7 +38,7 @@ public sealed class AppSettings : ScriptableObject
     {
         AppSettings settings = Resources.Load<AppSettings>("AppSettings");
         if (settings == null || string.IsNullOrWhiteSpace(settings.HotPatchAssemblyName))
-            throw new System.InvalidOperationException("Select the hot patch assembly in AppSettings and click Save.");
+            throw new InvalidOperationException("Select the hot patch assembly in AppSettings and click Save.");
         return settings.HotPatchAssemblyName;
     }
     public string AppAddress = string.Empty;
